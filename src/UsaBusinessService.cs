@@ -44,7 +44,7 @@ namespace Telbeno.Lmo.UsaService {
             InstantiateDataService(localUsa);
             string lmoEventString = ds.GetInitEventForLmoDocument(localUsa, userId, docId);
 
-            Utility.LogEnd("GetEvents", startTime, DateTime.Now);
+            Utility.LogEnd("GetInitEventForLmoDocument", startTime, DateTime.Now);
             return lmoEventString;
         }
 
@@ -104,7 +104,7 @@ namespace Telbeno.Lmo.UsaService {
             }
 
             DateTime startTime = DateTime.Now;
-            Utility.LogStart("DeleteEvents: eventId = " + eventIds.ToArray().ToString(), startTime);
+            Utility.LogStart("DeleteEvents: eventId = " + String.Join(", ", eventIds), startTime);
             InstantiateDataService(localUsa);
             int ret = ds.DeleteEvents(localUsa, userId, eventIds);
             Utility.LogEnd("DeleteEvents returned " + ret, startTime, DateTime.Now);
@@ -255,10 +255,10 @@ namespace Telbeno.Lmo.UsaService {
             if (item == null)
 				throw new System.ArgumentNullException("item");
             DateTime startTime = DateTime.Now;
-            Utility.LogStart("PinItemForUserDocument", startTime);
+            Utility.LogStart("PinItemForALmoDocument", startTime);
             InstantiateDataService(localUsa);
             int ret = ds.PinItemForALmoDocument(localUsa, userId, item);
-            Utility.LogEnd("PinItemForUserDocument returned " + ret, startTime, DateTime.Now);
+            Utility.LogEnd("PinItemForALmoDocument returned " + ret, startTime, DateTime.Now);
             return ret;
         }
 
