@@ -102,7 +102,7 @@ namespace Telbeno.Lmo.UsaService.Tests {
             LmoUser someone = new LmoUser { UserID = "u1", UserName = "Ann" };
             Assert.Equal(2, usa.TouchLmoDocumentOrEmail(local, user, "d2", someone, new LmoDocument { DocumentName = "plan.xlsx" }));
             Assert.Equal(1, usa.TouchLmoDocumentOrEmail(local, user, "d1", someone, new LmoDocument()));
-            Assert.Equal(1, usa.GetAllLmoUser(local, user, 10, 1, ref count, null).Count);
+            Assert.Single(usa.GetAllLmoUser(local, user, 10, 1, ref count, null));
 
             List<LmoDocument> documents = usa.GetAllLmoDocument(local, user, 10, 1, ref count, null);
             Assert.Equal(new[] { "d1", "d2" }, documents.Select(d => d.DocumentID));
